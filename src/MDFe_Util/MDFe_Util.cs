@@ -143,6 +143,7 @@ namespace MDFe_Util
         {
             try
             {
+                Nome = certificado.Subject;
                 msgResultado = "OK";
                 return 0;
             }

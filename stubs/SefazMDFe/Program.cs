@@ -3,7 +3,6 @@
 // Responde às chamadas SOAP 1.2 dos proxies do MDFe_Util a partir da mensagem recebida, guardando em memória o que recebeu.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net;
 using System.Security.Cryptography.Xml;
 using System.Text;
@@ -17,7 +16,7 @@ namespace SefazMDFe
 
         class MDFe
         {
-            public string chave, cnpj, nProt, cStat = "100";
+            public string chave, cnpj, nProt, cStat = "100", dhRecbto = Agora();
             public bool assinaturaValida;
         }
 
@@ -100,7 +99,7 @@ namespace SefazMDFe
 
         static string Protocolo(MDFe m, string tpAmb)
         {
-            return "<protMDFe versao=\"3.00\"><infProt><tpAmb>" + tpAmb + "</tpAmb><verAplic>SefazMDFe</verAplic><chMDFe>" + m.chave + "</chMDFe><dhRecbto>" + Agora() + "</dhRecbto>"
+            return "<protMDFe versao=\"3.00\"><infProt><tpAmb>" + tpAmb + "</tpAmb><verAplic>SefazMDFe</verAplic><chMDFe>" + m.chave + "</chMDFe><dhRecbto>" + m.dhRecbto + "</dhRecbto>"
                 + (m.assinaturaValida ? "<nProt>" + m.nProt + "</nProt><cStat>100</cStat><xMotivo>Autorizado o uso do MDF-e</xMotivo>" : "<cStat>297</cStat><xMotivo>Rejeicao: Assinatura difere do calculado</xMotivo>")
                 + "</infProt></protMDFe>";
         }

@@ -85,6 +85,12 @@ namespace SefazMDFe
             return DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz");
         }
 
+        // Próximo número de recibo ou de protocolo, com 15 dígitos
+        static string NovoNumero()
+        {
+            return (++sequencia).ToString("D15");
+        }
+
         static bool AssinaturaValida(XmlElement pai)
         {
             XmlNodeList assinaturas = pai.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl);
@@ -133,12 +139,12 @@ namespace SefazMDFe
                         MDFe m = new MDFe { chave = inf.GetAttribute("Id").Substring(4), cnpj = Valor((XmlElement)inf.GetElementsByTagName("emit", NS)[0], "CNPJ"), assinaturaValida = AssinaturaValida(e) };
                         if (m.assinaturaValida)
                         {
-                            m.nProt = (++sequencia).ToString("D15");
+                            m.nProt = NovoNumero();
                             autorizados[m.chave] = m;
                         }
                         lote.Add(m);
                     }
-                    string nRec = (++sequencia).ToString("D15");
+                    string nRec = NovoNumero();
                     lotes[nRec] = lote;
                     return Cabecalho(tpAmb, "103", "Arquivo recebido com sucesso") + "<cUF>" + cUF + "</cUF><infRec><nRec>" + nRec + "</nRec><dhRecbto>" + Agora() + "</dhRecbto><tMed>1</tMed></infRec>";
 
@@ -186,15 +192,16 @@ namespace SefazMDFe
                     else
                     {
                         alvo.cStat = tpEvento == "110111" ? "101" : "132";
-                        nProt = "<nProt>" + (++sequencia).ToString("D15") + "</nProt>";
+                        nProt = "<nProt>" + NovoNumero() + "</nProt>";
                     }
                     return "<infEvento>" + Cabecalho(tpAmb, cStat, xMotivo) + "<chMDFe>" + chave + "</chMDFe><tpEvento>" + tpEvento + "</tpEvento><dhRegEvento>" + Agora() + "</dhRegEvento>" + nProt + "</infEvento>";
 
                 default: // consMDFeNaoEnc
                     StringBuilder abertos = new StringBuilder();
+                    string cnpj = Valor(msg, "CNPJ");
                     foreach (MDFe m in autorizados.Values)
                     {
-                        if (m.cnpj == Valor(msg, "CNPJ") && m.cStat == "100")
+                        if (m.cnpj == cnpj && m.cStat == "100")
                         {
                             abertos.Append("<infMDFe><chMDFe>" + m.chave + "</chMDFe><nProt>" + m.nProt + "</nProt></infMDFe>");
                         }

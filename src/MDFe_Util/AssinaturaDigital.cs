@@ -23,15 +23,7 @@ namespace MDFe_Util
 
                 XmlDocument doc = new XmlDocument();
                 doc.PreserveWhitespace = false;
-                try
-                {
-                    doc.LoadXml(XMLString);
-                }
-                catch (XmlException e)
-                {
-                    mensagemResultado = "XML mal formado: " + e.Message;
-                    return 2;
-                }
+                doc.LoadXml(XMLString);
 
                 XmlNodeList elementos = doc.GetElementsByTagName(RefUri);
                 if (elementos.Count != 1)
@@ -60,6 +52,11 @@ namespace MDFe_Util
 
                 XMLStringAssinado = doc.OuterXml;
                 return 0;
+            }
+            catch (XmlException e)
+            {
+                mensagemResultado = "XML mal formado: " + e.Message;
+                return 2;
             }
             catch (Exception e)
             {

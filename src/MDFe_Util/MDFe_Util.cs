@@ -177,6 +177,11 @@ namespace MDFe_Util
         public int Assinar(string XMLString, string RefUri, string Nome, ref string XMLAssinado, ref string msgResultado)
         {
             SelCert(Nome);                   //Forcando recarregar o certificado. algumas vezes entra outro no lugar
+            if (retorno != "OK")
+            {
+                msgResultado = retorno;
+                return 1;
+            }
 
             try
             {
@@ -185,14 +190,14 @@ namespace MDFe_Util
                 if (XMLString == null)
                 {
                     msgResultado = "XML original não informado";
-                    return 0;
+                    return 1;
                 }
 
                 string URI = RefUri;
                 if (URI == null)
                 {
                     msgResultado = "URI não informada";
-                    return 0;
+                    return 1;
                 }
 
                 AssinaturaDigital a = new AssinaturaDigital();
@@ -204,6 +209,7 @@ namespace MDFe_Util
                 else
                 {
                     msgResultado = "Falhou - " + a.mensagemResultado;
+                    return 1;
                 }
                 return 0;
             }
@@ -223,6 +229,11 @@ namespace MDFe_Util
 
                 addLog("- Forcando certificado :" + nomeCertificado);
                 SelCert(nomeCertificado);    //Forcando recarregar o certificado. algumas vezes entra outro no lugar
+                if (retorno != "OK")
+                {
+                    msgResultado = retorno;
+                    return 1;
+                }
 
                 //Prepara Dados
                 addLog("- Criando Instância XmlDocument");
@@ -335,6 +346,11 @@ namespace MDFe_Util
 
                 addLog("- Forcando certificado :" + nomeCertificado);
                 SelCert(nomeCertificado);    //Forcando recarregar o certificado. algumas vezes entra outro no lugar
+                if (retorno != "OK")
+                {
+                    msgResultado = retorno;
+                    return 1;
+                }
 
                 //Prepara Dados
                 addLog("- Criando Instância XmlDocument");
@@ -447,6 +463,11 @@ namespace MDFe_Util
 
                 addLog("- Forcando certificado :" + nomeCertificado);
                 SelCert(nomeCertificado);    //Forcando recarregar o certificado. algumas vezes entra outro no lugar
+                if (retorno != "OK")
+                {
+                    msgResultado = retorno;
+                    return 1;
+                }
 
                 //Prepara Dados
                 addLog("- Criando Instância XmlDocument");
@@ -559,6 +580,11 @@ namespace MDFe_Util
 
                 addLog("- Forcando certificado :" + nomeCertificado);
                 SelCert(nomeCertificado);    //Forcando recarregar o certificado. algumas vezes entra outro no lugar
+                if (retorno != "OK")
+                {
+                    msgResultado = retorno;
+                    return 1;
+                }
 
                 //Prepara Dados
                 addLog("- Criando Instância XmlDocument");
@@ -673,6 +699,11 @@ namespace MDFe_Util
 
                 addLog("- Forcando certificado :" + nomeCertificado);
                 SelCert(nomeCertificado);    //Forcando recarregar o certificado. algumas vezes entra outro no lugar
+                if (retorno != "OK")
+                {
+                    msgResultado = retorno;
+                    return 1;
+                }
 
                 //Prepara Dados
                 addLog("- Criando Instância XmlDocument");
@@ -784,6 +815,11 @@ namespace MDFe_Util
 
                 addLog("- Forcando certificado :" + nomeCertificado);
                 SelCert(nomeCertificado);    //Forcando recarregar o certificado. algumas vezes entra outro no lugar
+                if (retorno != "OK")
+                {
+                    msgResultado = retorno;
+                    return 1;
+                }
 
                 //Prepara Dados
                 addLog("- Criando Instância XmlDocument");

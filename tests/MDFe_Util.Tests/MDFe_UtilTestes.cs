@@ -105,13 +105,16 @@ namespace MDFe_Util.Tests
         }
 
         [Fact]
-        public void Assinar_ElementoAusenteOuXmlMalFormado_Falhou()
+        public void Assinar_CertificadoInexistenteElementoAusenteOuXmlMalFormado_Retorna1()
         {
             string assinado = "", msgResultado = "";
-            mdfe.Assinar(File.ReadAllText("xml/mdfe.xml"), "infEvento", ambiente.Certificado.Subject, ref assinado, ref msgResultado);
+            Assert.Equal(1, mdfe.Assinar(File.ReadAllText("xml/mdfe.xml"), "infMDFe", "CN=INEXISTENTE", ref assinado, ref msgResultado));
+            Assert.Equal("Certificado digital não encontrado: CN=INEXISTENTE", msgResultado);
+            Assert.Equal(1, mdfe.Assinar(null, "infMDFe", ambiente.Certificado.Subject, ref assinado, ref msgResultado));
+            Assert.Equal(1, mdfe.Assinar(File.ReadAllText("xml/mdfe.xml"), "infEvento", ambiente.Certificado.Subject, ref assinado, ref msgResultado));
             Assert.StartsWith("Falhou - ", msgResultado);
             Assert.Contains("infEvento", msgResultado);
-            mdfe.Assinar("<MDFe><infMDFe>", "infMDFe", ambiente.Certificado.Subject, ref assinado, ref msgResultado);
+            Assert.Equal(1, mdfe.Assinar("<MDFe><infMDFe>", "infMDFe", ambiente.Certificado.Subject, ref assinado, ref msgResultado));
             Assert.StartsWith("Falhou - ", msgResultado);
             Assert.Equal("", assinado);
         }
@@ -156,9 +159,11 @@ namespace MDFe_Util.Tests
         }
 
         [Fact]
-        public void Servico_UFDesconhecidaOuXmlMalFormado_Retorna1()
+        public void Servico_UFDesconhecidaCertificadoInexistenteOuXmlMalFormado_Retorna1()
         {
             string msgDados = File.ReadAllText("xml/status.xml"), retWS = "", msgResultado = "";
+            Assert.Equal(1, mdfe.StatusServico("RS", 2, "CN=INEXISTENTE", ref msgDados, ref retWS, ref msgResultado, "", false));
+            Assert.Equal("Certificado digital não encontrado: CN=INEXISTENTE", msgResultado);
             Assert.Equal(1, mdfe.StatusServico("XX", 2, ambiente.Certificado.Subject, ref msgDados, ref retWS, ref msgResultado, "", false));
             Assert.Equal("UF não encontrada :XX", msgResultado);
 

@@ -106,8 +106,7 @@ namespace MDFe_Util
                 retorno = "OK";
 
                 TCertificado certificados = new TCertificado();
-                string certserial = serial;
-                certificado = certificados.BuscaNroSerie(certserial);
+                certificado = certificados.BuscaNroSerie(serial);
                 serial = certificado.SerialNumber;
             }
             catch (Exception e)
@@ -123,8 +122,7 @@ namespace MDFe_Util
                 retorno = "OK";
 
                 TCertificado certificados = new TCertificado();
-                string certnome = nome;
-                certificado = certificados.BuscaNome(certnome);
+                certificado = certificados.BuscaNome(nome);
                 nome = certificado.SerialNumber;
             }
             catch (Exception e)
@@ -135,8 +133,7 @@ namespace MDFe_Util
 
         public void SelCert(string _cert)
         {
-            string _certificado = _cert;
-            SetarCertificadoNome(_certificado);
+            SetarCertificadoNome(_cert);
         }
 
         public int PegaNomeCertificado(ref string Nome, ref string msgResultado)
@@ -193,15 +190,14 @@ namespace MDFe_Util
                     return 1;
                 }
 
-                string URI = RefUri;
-                if (URI == null)
+                if (RefUri == null)
                 {
                     msgResultado = "URI não informada";
                     return 1;
                 }
 
                 AssinaturaDigital a = new AssinaturaDigital();
-                if (a.Assinar(XMLString, URI, certificado) == 0)
+                if (a.Assinar(XMLString, RefUri, certificado) == 0)
                 {
                     msgResultado = "OK";
                     XMLAssinado = a.XMLStringAssinado;
